@@ -123,37 +123,6 @@ internal class BrowserWindowState : IDisposable
 		}
 	}
 
-	public static async Task<bool> OuterWatcher(BrowserWindowState? bws)
-	{
-		if (bws == null)
-		{
-			return false;
-		}
-
-		// Local watcher for the result to terminate the completedFlag.  This is a wrapper, and has
-		// more leeway than the request timer itself (5 seconds instead of whatever).
-		Stopwatch wrapTimer = Stopwatch.StartNew();
-		// The outer limit is 5 seconds longer than the request timeout, e.g. 35 s for a 30 s
-		// request, which gives the sequencer time to build a result after its own limit.
-		double wrapTimeout = 5 + bws.GetRenderGetOptions()!.timeoutRequest;
-		while (true)
-		{
-			// Returns true only when a result exists. Completed and Errored are not checked, so an
-			// error before any result makes this wait out the full limit.
-			if (bws?.Result != null)
-			{
-				return true;
-			}
-
-			if (wrapTimer.Elapsed.TotalSeconds >= wrapTimeout)
-			{
-				return false;
-			}
-
-			await System.Threading.Tasks.Task.Delay(100);
-		}
-	}
-
 	#region IDisposable Members
 
 	public void Dispose()

@@ -73,7 +73,11 @@ namespace Welbetor.Wpf.Xplat
                     // same handler from the same receiver.
                     networkEventHandlers[k] = (csc.Event, receiver, csc.Handler);
                 }
+                // DevTools network events arrive only after the Network domain is enabled.
+                await webView2.CoreWebView2.CallDevToolsProtocolMethodAsync("Network.enable", "{}");
             }
+            // WebResourceRequested is raised only for requests that match a filter.
+            webView2.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
             webView2.CoreWebView2.BasicAuthenticationRequested += HandleBasicAuthenticationRequested;
             webView2.CoreWebView2.WebResourceRequested += HandleWebResourceRequested;
             webView2.CoreWebView2.NavigationStarting += HandleNavigationStarting; // document load redirects
@@ -388,7 +392,7 @@ namespace Welbetor.Wpf.Xplat
                 bws.GetRequestSeconds(), rgoOut.timeoutRequest, html, resources, navigations);
             // Redirects are derived from the recorded navigation starts together with the final
             // URI.
-            result.__meta__.requestRedirects = Utils.GetRedirects(navigationStarts, bws.TerminalUri);
+            result.__meta__.requestRedirects = global::RenderGet.Core.Utils.GetRedirects(navigationStarts, bws.TerminalUri);
             bws.Result = result;
             bws.Completed = true;
             // Result and Completed are set before the task completes, so a continuation that
@@ -507,6 +511,37 @@ namespace Welbetor.Wpf.Xplat
                 simpleHeaders?.Clear();
                 foreach (var header in webView2Headers)
                     simpleHeaders?.Add(new KeyValuePair<string, string>(header.Key, header.Value));
+            }
+        }
+
+        public static async Task<bool> OuterWatcher(BrowserWindowState? bws)
+        {
+            if (bws == null)
+            {
+                return false;
+            }
+
+            // Local watcher for the result to terminate the completedFlag.  This is a wrapper, and has
+            // more leeway than the request timer itself (5 seconds instead of whatever).
+            Stopwatch wrapTimer = Stopwatch.StartNew();
+            // The outer limit is 5 seconds longer than the request timeout, e.g. 35 s for a 30 s
+            // request, which gives the sequencer time to build a result after its own limit.
+            double wrapTimeout = 5 + bws.GetRenderGetOptions()!.timeoutRequest;
+            while (true)
+            {
+                // Returns true only when a result exists. Completed and Errored are not checked, so an
+                // error before any result makes this wait out the full limit.
+                if (bws?.Result != null)
+                {
+                    return true;
+                }
+
+                if (wrapTimer.Elapsed.TotalSeconds >= wrapTimeout)
+                {
+                    return false;
+                }
+
+                await System.Threading.Tasks.Task.Delay(100);
             }
         }
 
