@@ -16,7 +16,7 @@ using Microsoft.Extensions.FileProviders;
 using WebKit;
 using Application = Gtk.Application;
 using Task = System.Threading.Tasks.Task;
-using UriHelper = Microsoft.AspNetCore.Components.WebView.UriHelper;
+using Uri = System.Uri;
 
 namespace WebKitGtk;
 
@@ -308,5 +308,5 @@ internal class WebViewManager : Microsoft.AspNetCore.Components.WebView.WebViewM
         await base.DisposeAsyncCore();
     }
 
-    private class InputStream(nint ptr, bool ownedRef) : Gio.InputStream(ptr, ownedRef);
+    private class InputStream(nint ptr, bool ownedRef) : Gio.InputStream(new Gio.Internal.InputStreamHandle(ptr));
 }
