@@ -13,6 +13,9 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y $missing
 fi
 
+# WebKit's sandbox cannot start as root.
+[ "$(id -u)" = 0 ] && export WEBKIT_DISABLE_SANDBOX_THIS_IS_DANGEROUS=1
+
 dotnet build Welbetor.slnx
 stubs/playwright-chromium.sh 001_WelbetorLinuxXplat/bin/Debug/net10.0
 xvfb-run -a dotnet test Welbetor.slnx --no-build

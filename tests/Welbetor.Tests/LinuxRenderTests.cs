@@ -11,14 +11,20 @@ namespace Welbetor.Tests;
 /// Renders pages of a small HTTP server on 127.0.0.1 through RG and Playwright, with the Chromium
 /// that stubs/playwright-chromium.sh laid out.
 /// </summary>
-public class LinuxRenderTests : IAsyncLifetime
+public class LinuxRenderTests : IClassFixture<LinuxRenderTests.Browsers>
 {
-    public Task InitializeAsync() => RG.InstallBrowsers();
-
-    public Task DisposeAsync()
+    /// <summary>
+    /// As the program does: browsers installed before the first render, Shutdown after the last.
+    /// </summary>
+    public sealed class Browsers : IAsyncLifetime
     {
-        RG.Shutdown();
-        return Task.CompletedTask;
+        public Task InitializeAsync() => RG.InstallBrowsers();
+
+        public Task DisposeAsync()
+        {
+            RG.Shutdown();
+            return Task.CompletedTask;
+        }
     }
 
     private static RenderGetOptions Options(Uri uri, double timeout = 20) => new()
@@ -93,9 +99,11 @@ public class LinuxRenderTests : IAsyncLifetime
     [Fact]
     public void PageThatDoesNotAnswerInTimeGives524()
     {
+        // The answer comes long after the render: with Debian's Chromium, an answer that arrived
+        // while RG closed the page sometimes left Playwright's page close waiting for good.
         using var server = new TestServer(_ =>
         {
-            Thread.Sleep(4000);
+            Thread.Sleep(30000);
             return ("text/html", "late");
         });
 
