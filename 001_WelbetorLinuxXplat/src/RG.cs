@@ -142,9 +142,9 @@ public class RG : Welbetor.Utils.IRenderGet
                 File.Delete(file);
             }
 
-            // Clears the flag so the next render re-runs setup; the existing Playwright instance
-            // is not disposed here.
-            playwrightInitialized = false;
+            // Closes the shared browser, disposes the Playwright instance and clears the flag, so
+            // the next render re-runs setup with a fresh instance.
+            Shutdown();
         }
         catch (Exception ex)
         {
