@@ -185,7 +185,10 @@ internal class WebViewManager : Microsoft.AspNetCore.Components.WebView.WebViewM
                 // WebKit takes the body as GBytes, so the content is first buffered; GetBuffer may
                 // be longer than the data, hence the slice to Length.
                 using var memoryStream = new MemoryStream();
-                content.CopyTo(memoryStream);
+                using (content)
+                {
+                    content.CopyTo(memoryStream);
+                }
                 using var bytes = Bytes.New(memoryStream.GetBuffer().AsSpan(..(int)memoryStream.Length));
                 using var inputStream = MemoryInputStream.NewFromBytes(bytes);
                 request.Finish(inputStream, memoryStream.Length, headers["Content-Type"]);
@@ -284,9 +287,16 @@ internal class WebViewManager : Microsoft.AspNetCore.Components.WebView.WebViewM
         {
             try
             {
-                // Each script is awaited before the next, keeping delivery in order; a failure is
-                // logged and the pump moves on.
-                await _webView.EvaluateJavascriptAsync(script);
+                // The pump runs on the thread pool, so the web view is called on the GLib main
+                // thread. Each script is awaited before the next, keeping delivery in order; a
+                // failure is logged and the pump moves on.
+                var evaluation = new Task<Task>(() => _webView.EvaluateJavascriptAsync(script));
+                GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT, () =>
+                {
+                    evaluation.RunSynchronously();
+                    return false;
+                });
+                await await evaluation;
             }
             catch (Exception ex)
             {
