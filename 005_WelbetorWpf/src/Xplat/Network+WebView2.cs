@@ -111,7 +111,7 @@ namespace Welbetor.Wpf.Xplat
         }
         private void OnRequestWillBeSent(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs ev)
         {
-            var doc = JsonDocument.Parse(ev.ParameterObjectAsJson);
+            using var doc = JsonDocument.Parse(ev.ParameterObjectAsJson);
             var root = doc.RootElement;
             var frameId = GetStringProperty(root, "frameId");
             var documentURL = GetStringProperty(root, "documentURL");
@@ -130,13 +130,14 @@ namespace Welbetor.Wpf.Xplat
             if (!string.IsNullOrEmpty(frameId) && frameId != mainFrameId)
                 return;
 
-            Interlocked.Increment(ref idleActiveRequests);
-            idlePendingRequests.TryAdd(requestId, url);
+            // A redirect sends the same requestId again; it is counted once, as its finish is.
+            if (idlePendingRequests.TryAdd(requestId, url))
+                Interlocked.Increment(ref idleActiveRequests);
         }
         private void OnResponseReceived(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e) { }
         private void OnLoadingFinished(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
         {
-            var doc = JsonDocument.Parse(e.ParameterObjectAsJson);
+            using var doc = JsonDocument.Parse(e.ParameterObjectAsJson);
             var root = doc.RootElement;
             var requestId = GetStringProperty(root, "requestId") ?? "unknown";
 
@@ -151,7 +152,7 @@ namespace Welbetor.Wpf.Xplat
         }
         private void OnLoadingFailed(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
         {
-            var doc = JsonDocument.Parse(e.ParameterObjectAsJson);
+            using var doc = JsonDocument.Parse(e.ParameterObjectAsJson);
             var root = doc.RootElement;
             var requestId = GetStringProperty(root, "requestId") ?? "unknown";
 
