@@ -149,7 +149,8 @@ internal class BrowserEventSequencer : IDisposable
 	{
 		// A missing requestId maps to "unknown", so requests without an id share one entry in the
 		// pending dictionary.
-		var eo = System.Text.Json.JsonDocument.Parse(ev.ParameterObjectAsJson).RootElement;
+		using var doc = System.Text.Json.JsonDocument.Parse(ev.ParameterObjectAsJson);
+		var eo = doc.RootElement;
 		var frameId = GetStringProperty(eo, "frameId");
 		// documentURL exists on every request; if it's the first one we see and it's absolute, treat as main frame.
 		var docUrl = GetStringProperty(eo, "documentURL");
@@ -166,12 +167,12 @@ internal class BrowserEventSequencer : IDisposable
 		if (!string.IsNullOrEmpty(frameId) && frameId != mainFrameId)
 			return;
 
-		// Network activity started
-		Interlocked.Increment(ref this.idleActiveRequests);
-
-		// If the id is already present the count still rises but the entry is not added again, so
-		// the later finish event decrements only once.
-		this.idlePendingRequests.TryAdd(requestId, requestUrl);
+		// Network activity started. A redirect sends the same id again; it is counted only once,
+		// as the later finish event decrements only once.
+		if (this.idlePendingRequests.TryAdd(requestId, requestUrl))
+		{
+			Interlocked.Increment(ref this.idleActiveRequests);
+		}
 	}
 
 	private void OnResponseReceived(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
@@ -181,7 +182,8 @@ internal class BrowserEventSequencer : IDisposable
 
 	private void OnLoadingFinished(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
 	{
-		var eo = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson).RootElement;
+		using var doc = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson);
+		var eo = doc.RootElement;
 		var requestId = GetStringProperty(eo, "requestId") ?? "unknown";
 
 		// Only ids that were counted are removed and decremented, which keeps the active count
@@ -195,7 +197,8 @@ internal class BrowserEventSequencer : IDisposable
 
 	private void OnLoadingFailed(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
 	{
-		var eo = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson).RootElement;
+		using var doc = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson);
+		var eo = doc.RootElement;
 		var requestId = GetStringProperty(eo, "requestId") ?? "unknown";
 
 		if (this.idlePendingRequests.TryRemove(requestId, out _))
@@ -338,8 +341,8 @@ internal class BrowserEventSequencer : IDisposable
 		byte[] bytes = System.Convert.FromBase64String(pieces[1]);
 		string basicCombo = System.Text.Encoding.UTF8.GetString(bytes);
 
-		// A password that contains ':' splits into more than two parts and is rejected.
-		string[] splitCombo = basicCombo.Split(":");
+		// Only the first ':' separates the user, so a password may itself contain ':'.
+		string[] splitCombo = basicCombo.Split(":", 2);
 		if (splitCombo.Length != 2)
 		{
 			return;
@@ -389,8 +392,11 @@ internal class BrowserEventSequencer : IDisposable
 		List<int> redirectionCodes = new List<int>();
 		redirectionCodes.Add(301);
 		redirectionCodes.Add(302);
-		// Only 301 and 302 are passed through as redirects, so any other status, including other
-		// 3xx codes, becomes the final code and header set.
+		redirectionCodes.Add(303);
+		redirectionCodes.Add(307);
+		redirectionCodes.Add(308);
+		// Only these redirects are passed through, so any other status, including other 3xx codes
+		// such as 300 or 304, becomes the final code and header set.
 		if (!redirectionCodes.Contains(args.Response.StatusCode))
 		{
 			var wv2 = this.webView2;
@@ -421,8 +427,8 @@ internal class BrowserEventSequencer : IDisposable
 			// Start almost empty, then just sleep until the document readyState is complete
 			string documentState = String.Empty;
 			// readyState arrives as a JSON string literal, so the quotes are trimmed before
-			// comparing. There is no time limit on this loop.
-			while (documentState != "complete")
+			// comparing. The loop ends when the window closes, which disposes this sequencer.
+			while (documentState != "complete" && !this.disposed)
 			{
 				await Task.Delay(32);
 				await Task.Delay(32);
@@ -432,10 +438,17 @@ internal class BrowserEventSequencer : IDisposable
 
 			// Only after the document is ready should we begin waiting for network idle,
 			// which is based on detecting zero requests and zero responses.
-			RenderGetOptions rgo = this.bws.GetRenderGetOptions();
-			if (rgo.timeoutPostJsRenderedReady > 0)
+			// Once the window has closed, the disposed state has no options and the wait is skipped.
+			RenderGetOptions? rgo = this.bws.GetRenderGetOptions();
+			if (rgo?.timeoutPostJsRenderedReady > 0)
 			{
 				await WaitForNetworkIdle(rgo.timeoutPostJsRenderedReady);
+			}
+
+			// A closed window has disposed this sequencer and its view; there is nothing to read.
+			if (this.disposed)
+			{
+				return;
 			}
 
 			// The timer is stopped before the markup is read, so the reported seconds exclude
@@ -450,9 +463,8 @@ internal class BrowserEventSequencer : IDisposable
 			resources = await this.webView2!.ExecuteScriptAsync("performance.getEntriesByType('resource').map((x) => x.toJSON())");
 			navigations = await this.webView2!.ExecuteScriptAsync("performance.getEntriesByType('navigation').map((x) => x.toJSON())");
 
-			// location.toString() also comes back quoted, and TryCreate fails on a quoted value,
-			// leaving TerminalUri unset.
-			string documentSource = await this.webView2!.ExecuteScriptAsync("location.toString()");
+			// location.toString() also comes back quoted, so the quotes are trimmed before parsing.
+			string documentSource = (await this.webView2!.ExecuteScriptAsync("location.toString()")).Trim('"');
 			if (Uri.TryCreate(documentSource, UriKind.Absolute, out Uri? uri))
 			{
 				this.bws.TerminalUri = uri;

@@ -89,7 +89,7 @@ namespace Welbetor.Wpf.Xplat
             catch (Exception ex)
             {
               error = ex;
-              Console.WriteLine($"Error: {ex}");
+              Console.Error.WriteLine($"Error: {ex}");
             }
             finally
             {
@@ -105,7 +105,7 @@ namespace Welbetor.Wpf.Xplat
         catch (Exception ex)
         {
           error = ex;
-          Console.WriteLine($"Thread error: {ex}");
+          Console.Error.WriteLine($"Thread error: {ex}");
         }
         finally
         {
@@ -118,12 +118,16 @@ namespace Welbetor.Wpf.Xplat
       thread.SetApartmentState(ApartmentState.STA);
       thread.Start();
       
-      // Wait for completion with timeout
-      completed.Wait(TimeSpan.FromSeconds(rgo.timeoutRequest + 15));
+      // Wait for completion with timeout; a render still running then has its dispatcher shut
+      // down, which closes its window and ends the thread.
+      if (!completed.Wait(TimeSpan.FromSeconds(rgo.timeoutRequest + 15)))
+      {
+        Dispatcher.FromThread(thread)?.BeginInvokeShutdown(DispatcherPriority.Normal);
+      }
       
       if (error is not null)
       {
-        Console.WriteLine($"Captured error: {error}");
+        Console.Error.WriteLine($"Captured error: {error}");
       }
       
       // The outer wait can run out before the thread finishes, or the render can fail; either way
@@ -237,11 +241,16 @@ namespace Welbetor.Wpf.Xplat
               rgo.uri.AbsoluteUri));
           }
 
-          // Close the window and wait for completion before returning.
+          // Close the window and wait for completion before returning. A window already closed
+          // (by the outer watcher or the user) has no presentation source and raises Closed no
+          // more, so it is not waited for.
           var closeTcs = new TaskCompletionSource<bool>();
           window.Closed += (s, e) => closeTcs.TrySetResult(true);
-          window.Close();
-          await closeTcs.Task;
+          if (PresentationSource.FromVisual(window) != null)
+          {
+            window.Close();
+            await closeTcs.Task;
+          }
           
           return bws.Result;
         }
