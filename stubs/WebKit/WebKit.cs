@@ -1,5 +1,5 @@
 // Stand-in for GirCore's WebKit 6.0 binding (GirCore.WebKit-6.0), which is not served: only the
-// members 002_WebKitGtk calls, in the forms it calls them, handed on to Debian's libwebkitgtk-6.0
+// members WebKitGtk calls, in the forms it calls them, handed on to Debian's libwebkitgtk-6.0
 // through P/Invoke (Native.cs). Signals go through GirCore's own GObject signal classes.
 using System.Runtime.InteropServices;
 using GObject;
