@@ -17,5 +17,5 @@ fi
 [ "$(id -u)" = 0 ] && export WEBKIT_DISABLE_SANDBOX_THIS_IS_DANGEROUS=1
 
 dotnet build Welbetor.slnx
-stubs/playwright-chromium.sh 001_WelbetorLinuxXplat/bin/Debug/net10.0
+stubs/playwright-chromium.sh Welbetor.Linux/bin/Debug/net10.0
 xvfb-run -a dotnet test Welbetor.slnx --no-build
