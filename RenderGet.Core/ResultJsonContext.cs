@@ -1,9 +1,10 @@
-namespace RenderGet.Core
+using System.Text.Json.Serialization;
+
+namespace RenderGet.Core;
+
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(ResultJson))]
+[JsonSerializable(typeof(List<ResultResponseNavigation>))]
+public partial class ResultJsonContext : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::RenderGet.Core.ResultJson))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::RenderGet.Core.ResultResponseNavigation>))]
-    public partial class ResultJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
