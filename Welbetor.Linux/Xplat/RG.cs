@@ -66,15 +66,15 @@ public class RG : Welbetor.Utils.IRenderGet
                 return;
             }
 
-            foreach (string? actionString in new[]
+            foreach (string directory in new[]
                      {
                          PlaywrightUserApplicationPath,
                          PlaywrightUserBrowsersPath
                      })
             {
-                if (!Directory.Exists(actionString))
+                if (!Directory.Exists(directory))
                 {
-                    Directory.CreateDirectory(actionString);
+                    Directory.CreateDirectory(directory);
                 }
             }
 
@@ -429,7 +429,7 @@ public class RG : Welbetor.Utils.IRenderGet
                 // Only top-level http(s) navigations are recorded, capped at about 51 entries, to
                 // rebuild the redirect chain; subframe and other-scheme navigations are ignored.
                 if (request.IsNavigationRequest && request.Frame == page.MainFrame
-                    && navigationStarts.Count <= 50 && Uri.TryCreate(request.Url, UriKind.Absolute, out Uri? navUri))
+                    && navigationStarts.Count <= RenderGet.Core.Utils.MaxRedirects && Uri.TryCreate(request.Url, UriKind.Absolute, out Uri? navUri))
                 {
                     if (navUri.Scheme == Uri.UriSchemeHttp || navUri.Scheme == Uri.UriSchemeHttps)
                     {
