@@ -7,7 +7,6 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using ConvertX = System.Convert;
 
 namespace Welbetor.Wpf.Xplat
 {
@@ -66,12 +65,12 @@ namespace Welbetor.Wpf.Xplat
                 // Hook into DevTools protocol to attach network tracking
                 for (int k = 0; k < networkEventHandlers.Count; k++)
                 {
-                    var csc = networkEventHandlers[k];
-                    var receiver = webView2.CoreWebView2.GetDevToolsProtocolEventReceiver(csc.Event);
-                    receiver.DevToolsProtocolEventReceived += csc.Handler;
+                    var entry = networkEventHandlers[k];
+                    var receiver = webView2.CoreWebView2.GetDevToolsProtocolEventReceiver(entry.Event);
+                    receiver.DevToolsProtocolEventReceived += entry.Handler;
                     // The receiver is stored back into the list so that Dispose can detach the
                     // same handler from the same receiver.
-                    networkEventHandlers[k] = (csc.Event, receiver, csc.Handler);
+                    networkEventHandlers[k] = (entry.Event, receiver, entry.Handler);
                 }
                 // DevTools network events arrive only after the Network domain is enabled.
                 await webView2.CoreWebView2.CallDevToolsProtocolMethodAsync("Network.enable", "{}");
@@ -177,7 +176,7 @@ namespace Welbetor.Wpf.Xplat
 
             // The loop also ends when the run has already finished elsewhere, for example through
             // an error, a closed window or an outer timeout.
-            while (!bws.Errored && !bws.CompletionSpine.Task.IsCompleted)
+            while (!bws.Errored && !bws.Completion.Task.IsCompleted)
             {
                 await Task.Delay(POLL_MS);
                 iterationCount++;
@@ -225,7 +224,7 @@ namespace Welbetor.Wpf.Xplat
         protected void HandleNavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs args)
         {
             // Count per document load (not per request) to keep the log small.
-            if (navigationStarts.Count > 50) return;
+            if (navigationStarts.Count > global::RenderGet.Core.Utils.MaxRedirects) return;
             if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var u) &&
                 (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
                 navigationStarts.Add(u);
@@ -250,7 +249,7 @@ namespace Welbetor.Wpf.Xplat
             // the first ':' must be "Basic", compared case-insensitively, and must not be empty.
             if (k <= 0 || !rgo.authorization.AsSpan(0, k).Equals("Basic".AsSpan(), StringComparison.OrdinalIgnoreCase)) return;
             string cred;
-            try { cred = System.Text.Encoding.UTF8.GetString(ConvertX.FromBase64String(rgo.authorization.Substring(k + 1))); }
+            try { cred = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(rgo.authorization.Substring(k + 1))); }
             catch (FormatException) { return; }
             int colon = cred.IndexOf(':');
             // The split is on the first colon only, so a password may itself contain colons. For
@@ -319,7 +318,7 @@ namespace Welbetor.Wpf.Xplat
             }
             catch (Exception)
             {
-                bws?.CompletionSpine.TrySetResult("navigation-error");
+                bws?.Completion.TrySetResult("navigation-error");
             }
         }
 
@@ -333,12 +332,12 @@ namespace Welbetor.Wpf.Xplat
             {
                 var jsReadyState = string.Empty;
                 // This polls every 64 ms with no limit of its own. It stops only when the page
-                // reports "complete" or when something else completes CompletionSpine, such as a
+                // reports "complete" or when something else completes Completion, such as a
                 // window close.
-                while (jsReadyState != "complete" && !bws.CompletionSpine.Task.IsCompleted)
+                while (jsReadyState != "complete" && !bws.Completion.Task.IsCompleted)
                 {
                     // How long to spam ReadyState of the page, waiting for it to be "complete"?
-                    await Task.Delay(64);
+                    await Task.Delay(Conf.PollBrowserCompleteMillis);
                     // ExecuteScriptAsync returns its result as JSON, so a string comes back
                     // wrapped in double quotes. Trim them before comparing with "complete".
                     jsReadyState = (await webView2.ExecuteScriptAsync("document.readyState;")).Trim('"');
@@ -352,7 +351,7 @@ namespace Welbetor.Wpf.Xplat
                 }
 
                 // The run may already have finished (timeout or window closed).
-                if (bws.CompletionSpine.Task.IsCompleted) return;
+                if (bws.Completion.Task.IsCompleted) return;
 
                 bws.RequestTimerStop();
 
@@ -364,7 +363,7 @@ namespace Welbetor.Wpf.Xplat
                 // This drops the first and last character. For example, "\"<html></html>\"" after
                 // unescaping is 15 characters and becomes the 13-character <html></html>. It
                 // assumes the quotes are still present after Unescape.
-                html = html.AsSpan(1, html.Length - 1 - 1).ToString(); // trim quotes
+                html = html.AsSpan(1, html.Length - 2).ToString(); // trim quotes
                 resources = await webView2.ExecuteScriptAsync("performance.getEntriesByType('resource').map((x) => x.toJSON())");
                 navigations = await webView2.ExecuteScriptAsync("performance.getEntriesByType('navigation').map((x) => x.toJSON())");
 
@@ -385,7 +384,7 @@ namespace Welbetor.Wpf.Xplat
 
             // Handlers are detached even when the run has already ended, and only the result
             // publication is skipped.
-            if (bws.CompletionSpine.Task.IsCompleted) return;
+            if (bws.Completion.Task.IsCompleted) return;
 
             var rgoOut = bws.GetRenderGetOptions();
             var result = new ResultJson(
@@ -397,14 +396,14 @@ namespace Welbetor.Wpf.Xplat
             bws.Result = result;
             bws.Completed = true;
             // Result and Completed are set before the task completes, so a continuation that
-            // awaits CompletionSpine sees them filled in.
-            bws.CompletionSpine.TrySetResult("content-captured");
+            // awaits Completion sees them filled in.
+            bws.Completion.TrySetResult("content-captured");
         }
         private void WindowClosed(object? sender, EventArgs e)
         {
             // This sets the outcome before Dispose detaches the handlers, so a pending wait sees
             // "window-closed" rather than hanging.
-            bws?.CompletionSpine.TrySetResult("window-closed");
+            bws?.Completion.TrySetResult("window-closed");
             Dispose();
         }
         public void Dispose()
@@ -463,7 +462,7 @@ namespace Welbetor.Wpf.Xplat
         private WebView2? webView2;
         private List<KeyValuePair<string, string>>? simpleHeaders;
         private Stopwatch? responseTimer;
-        public TaskCompletionSource<string> CompletionSpine { get; }
+        public TaskCompletionSource<string> Completion { get; }
 
         public BrowserWindowState(Window window, WebView2 webview2, RenderGetOptions rgo)
         {
@@ -479,7 +478,7 @@ namespace Welbetor.Wpf.Xplat
             // RunContinuationsAsynchronously keeps awaiting code from running inline inside
             // TrySetResult, which is often called from a WebView2 or window event on the UI
             // thread.
-            this.CompletionSpine = new TaskCompletionSource<string>(
+            this.Completion = new TaskCompletionSource<string>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
@@ -542,7 +541,7 @@ namespace Welbetor.Wpf.Xplat
                     return false;
                 }
 
-                await System.Threading.Tasks.Task.Delay(100);
+                await Task.Delay(Conf.PollOuterWatchMillis);
             }
         }
 

@@ -140,8 +140,8 @@ namespace Welbetor.Wpf.Xplat
     {
       var window = new Window
       {
-        Width = 1152,
-        Height = 720,
+        Width = Conf.WindowsWindowWidth,
+        Height = Conf.WindowsWindowHeight,
         WindowStartupLocation = WindowStartupLocation.Manual,
         Left = 50,
         Top = rgo.minimized ? -2400 : 50,
@@ -168,11 +168,11 @@ namespace Welbetor.Wpf.Xplat
       window.Title = String.Format("RenderGet [⤓{0}]", sURL);
 
       // Optionally add welbetor logo to title bar if local file exists.
-      var pngFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "welbetor.ico");
-      if (File.Exists(pngFile))
+      var iconFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "welbetor.ico");
+      if (File.Exists(iconFile))
       {
         // A bad icon file must not stop the render, so load errors are ignored.
-        try { window.Icon = new BitmapImage(new Uri(pngFile)); } catch { }
+        try { window.Icon = new BitmapImage(new Uri(iconFile)); } catch { }
       }
 
       // Show the window.
@@ -192,7 +192,7 @@ namespace Welbetor.Wpf.Xplat
         await Task.Delay(100); // Wait for minimize animation to complete.
         // After the minimize, the restore position is set back on-screen, and SWP_NOACTIVATE keeps
         // focus with the user's current window.
-        SetWindowPos(hwnd, IntPtr.Zero, 50, 50, 1152, 720, SWP_NOACTIVATE);
+        SetWindowPos(hwnd, IntPtr.Zero, 50, 50, Conf.WindowsWindowWidth, Conf.WindowsWindowHeight, SWP_NOACTIVATE);
       }
 
       BrowserWindowState? bws = null;
