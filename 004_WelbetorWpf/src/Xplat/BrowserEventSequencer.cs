@@ -98,7 +98,7 @@ internal class BrowserEventSequencer : IDisposable
 
 		// Started before navigation so the overall limit covers the whole load; the task finishes
 		// early once the state is marked completed.
-		Task<bool> twm = this.WebviewTimeoutMonitor();
+		Task<bool> timeoutMonitor = this.WebviewTimeoutMonitor();
 
 		// Add a filter to catch all resource requests
 		webView2.CoreWebView2.AddWebResourceRequestedFilter("*", Microsoft.Web.WebView2.Core.CoreWebView2WebResourceContext.All);
@@ -111,7 +111,7 @@ internal class BrowserEventSequencer : IDisposable
 		// navigation.
 		this.bws.RequestTimerStart();
 		webView2.Source = rgo.uri;
-		await twm;
+		await timeoutMonitor;
 	}
 
 	/// <summary>
@@ -150,13 +150,13 @@ internal class BrowserEventSequencer : IDisposable
 		// A missing requestId maps to "unknown", so requests without an id share one entry in the
 		// pending dictionary.
 		using var doc = System.Text.Json.JsonDocument.Parse(ev.ParameterObjectAsJson);
-		var eo = doc.RootElement;
-		var frameId = GetStringProperty(eo, "frameId");
+		var root = doc.RootElement;
+		var frameId = GetStringProperty(root, "frameId");
 		// documentURL exists on every request; if it's the first one we see and it's absolute, treat as main frame.
-		var docUrl = GetStringProperty(eo, "documentURL");
+		var docUrl = GetStringProperty(root, "documentURL");
 
-		var requestId = GetStringProperty(eo, "requestId") ?? "unknown";
-		var requestUrl = GetStringProperty(eo, "request", "url") ?? "unknown";
+		var requestId = GetStringProperty(root, "requestId") ?? "unknown";
+		var requestUrl = GetStringProperty(root, "request", "url") ?? "unknown";
 		// The first request carrying a documentURL and a non-empty frameId fixes the main frame
 		// for the rest of the load.
 		if (mainFrameId == null && docUrl != null && !string.IsNullOrEmpty(frameId))
@@ -183,8 +183,8 @@ internal class BrowserEventSequencer : IDisposable
 	private void OnLoadingFinished(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
 	{
 		using var doc = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson);
-		var eo = doc.RootElement;
-		var requestId = GetStringProperty(eo, "requestId") ?? "unknown";
+		var root = doc.RootElement;
+		var requestId = GetStringProperty(root, "requestId") ?? "unknown";
 
 		// Only ids that were counted are removed and decremented, which keeps the active count
 		// from going below the number of pending entries.
@@ -198,8 +198,8 @@ internal class BrowserEventSequencer : IDisposable
 	private void OnLoadingFailed(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
 	{
 		using var doc = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson);
-		var eo = doc.RootElement;
-		var requestId = GetStringProperty(eo, "requestId") ?? "unknown";
+		var root = doc.RootElement;
+		var requestId = GetStringProperty(root, "requestId") ?? "unknown";
 
 		if (this.idlePendingRequests.TryRemove(requestId, out _))
 		{
