@@ -117,13 +117,13 @@ public partial class MainWindow : Window
         var template = new ControlTemplate(typeof(Button));
         // A custom template is used instead of the default button chrome so the hover background
         // from the trigger is actually shown.
-        var contentPresenter = new FrameworkElementFactory(typeof(Border));
-        contentPresenter.SetBinding(Border.BackgroundProperty, new Binding("Background") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
-        var innerContent = new FrameworkElementFactory(typeof(ContentPresenter));
-        innerContent.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        innerContent.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        contentPresenter.AppendChild(innerContent);
-        template.VisualTree = contentPresenter;
+        var borderFactory = new FrameworkElementFactory(typeof(Border));
+        borderFactory.SetBinding(Border.BackgroundProperty, new Binding("Background") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+        var contentPresenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
+        contentPresenterFactory.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        contentPresenterFactory.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        borderFactory.AppendChild(contentPresenterFactory);
+        template.VisualTree = borderFactory;
         buttonStyle.Setters.Add(new Setter(Button.TemplateProperty, template));
         
         // Add hover trigger
